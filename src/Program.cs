@@ -329,8 +329,8 @@ namespace WelvaLia
         // manifest yolu -> oyun klasöründe tam yol (yol dışı kaçışı engeller)
         private string FullPath(string rel)
         {
-            string full = Path.GetFullPath(Path.Combine(gameDir, rel.Replace('/', '\\')));
-            string baseDir = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
+            string full = Path.GetFullPath(Path.Combine(gameDir, rel.Replace('/', Path.DirectorySeparatorChar)));
+            string baseDir = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("Geçersiz dosya yolu: " + rel);
             return full;
