@@ -1,7 +1,9 @@
 # Drives the built Updater.exe under Mono in an X display (xvfb-run) against stubs/patch_server.py.
-# What the program shows is read from the X window tree, one named window per control.
+# What the program shows is read from the X window tree, one named window per control,
+# and the progress bar from the screen.
 import hashlib, os, re, shutil, socket, subprocess, sys, time
 import pytest
+from Xlib import X, display
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 EXE = os.path.join(ROOT, "src", "bin", "Release", "net48", "Updater.exe")
@@ -31,6 +33,15 @@ def windows():
 
 def shown(text):
     return wait(lambda: [w for w in windows() if text in w[1]])
+
+
+def bar():
+    """Share of the progress bar (488x22 at 16,102 in Program.cs) drawn in blue blocks."""
+    tree = subprocess.run(["xwininfo", "-root", "-tree"], capture_output=True, text=True).stdout
+    x, y = map(int, re.search(r"488x22\+16\+102\s+\+(\d+)\+(\d+)", tree).groups())
+    row = display.Display().screen().root.get_image(x, y + 11, 488, 1, X.ZPixmap, 0xffffffff).data
+    blue = [i for i in range(488) if row[4 * i] > 2 * row[4 * i + 2] + 50]
+    return (blue[-1] + 1) / 488 if blue else 0
 
 
 def click(name):
@@ -87,6 +98,7 @@ def test_start_downloads_into_game_folder_by_url_from_cfg(tmp_path, run):
     server = Server(folder(tmp_path, {"a.txt": b"hello", "data/b.bin": b"\0\1" * 70000})).start()
     game, _ = run(server, "# ayar\nURL= http://127.0.0.1:%d\n" % server.port)
     shown(DONE + " (2 dosya). İyi oyunlar!")
+    wait(lambda: bar() > 0.95)
     assert (game / "a.txt").read_bytes() == b"hello"
     assert (game / "data" / "b.bin").read_bytes() == b"\0\1" * 70000
     assert not list(game.rglob("*.uy2tmp"))
@@ -123,10 +135,11 @@ def test_broken_manifest(tmp_path, run):
 
 
 def test_path_outside_game_folder_is_refused(tmp_path, run):
-    manifest = "UY2PATCH 1\nF\t%s\t4\t../evil.txt\n" % md5(b"evil")
+    manifest = "UY2PATCH 1\nF\t%s\t12\ta.txt\nF\t%s\t4\t../evil.txt\n" % (md5(b"a" * 12), md5(b"evil"))
     server = Server(folder(tmp_path, {"manifest.txt": manifest.encode(), "files/" + md5(b"evil"): b"evil"}), stub=False).start()
     run(server)
     shown("Hata: Geçersiz dosya yolu: ../evil.txt")
+    wait(lambda: abs(bar() - 0.75) < 0.03)  # the check's progress counts the bytes of a.txt only
     assert not (tmp_path / "evil.txt").exists()
 
 
