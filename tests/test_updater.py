@@ -25,10 +25,13 @@ def wait(pred, timeout=20):
     raise AssertionError("timed out; windows: %s" % [w[1] for w in windows()])
 
 
+def xtree():
+    return subprocess.run(["xwininfo", "-root", "-tree"], capture_output=True, text=True).stdout
+
+
 def windows():
-    tree = subprocess.run(["xwininfo", "-root", "-tree"], capture_output=True, text=True).stdout
     return [(m[1], m[2], int(m[3]), int(m[4]))
-            for m in re.finditer(r'(0x[0-9a-f]+) "(.*)": \(.*\)\s+\d+x\d+\+-?\d+\+-?\d+\s+\+(-?\d+)\+(-?\d+)', tree)]
+            for m in re.finditer(r'(0x[0-9a-f]+) "(.*)": \(.*\)\s+\d+x\d+\+-?\d+\+-?\d+\s+\+(-?\d+)\+(-?\d+)', xtree())]
 
 
 def shown(text):
@@ -37,8 +40,7 @@ def shown(text):
 
 def bar():
     """Share of the progress bar (488x22 at 16,102 in Program.cs) drawn in blue blocks."""
-    tree = subprocess.run(["xwininfo", "-root", "-tree"], capture_output=True, text=True).stdout
-    x, y = map(int, re.search(r"488x22\+16\+102\s+\+(\d+)\+(\d+)", tree).groups())
+    x, y = map(int, re.search(r"488x22\+16\+102\s+\+(\d+)\+(\d+)", xtree()).groups())
     row = display.Display().screen().root.get_image(x, y + 11, 488, 1, X.ZPixmap, 0xffffffff).data
     blue = [i for i in range(488) if row[4 * i] > 2 * row[4 * i + 2] + 50]
     return (blue[-1] + 1) / 488 if blue else 0
