@@ -364,16 +364,21 @@ namespace WelvaLia
         private bool IsGameRunning()
         {
             string exeName = Path.GetFileNameWithoutExtension(launchExe);
-            foreach (Process p in Process.GetProcessesByName(exeName))
+            Process[] procs = Process.GetProcessesByName(exeName);
+            try
             {
-                try
+                foreach (Process p in procs)
                 {
-                    string fn = p.MainModule.FileName;
-                    if (string.Equals(Path.GetDirectoryName(fn), gameDir, StringComparison.OrdinalIgnoreCase))
-                        return true;
+                    try
+                    {
+                        string fn = p.MainModule.FileName;
+                        if (string.Equals(Path.GetDirectoryName(fn), gameDir, StringComparison.OrdinalIgnoreCase))
+                            return true;
+                    }
+                    catch { return true; }
                 }
-                catch { return true; }
             }
+            finally { foreach (Process p in procs) p.Dispose(); }
             return false;
         }
 
