@@ -150,7 +150,7 @@ namespace WelvaLia
         {
             btnRetry.Visible = false;
             btnStart.Enabled = false;
-            new Thread(new ThreadStart(Worker)) { IsBackground = true }.Start();
+            new Thread(Worker) { IsBackground = true }.Start();
         }
 
         private void Fail(string msg)
