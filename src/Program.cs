@@ -171,7 +171,7 @@ namespace WelvaLia
                 lblStatus.ForeColor = Color.FromArgb(140, 220, 120);
                 lblStatus.Text = msg;
                 lblFile.Text = "";
-                bar.Value = 1000;
+                bar.Value = bar.Maximum;
                 btnStart.Enabled = true;
                 btnStart.Focus();
             });
